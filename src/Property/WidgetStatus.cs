@@ -1,0 +1,9 @@
+namespace Brariren.Optimizely.Plugin.Property
+{
+    public enum WidgetStatus
+    {
+        Default,
+        Enabled,
+        Disabled
+    }
+}
