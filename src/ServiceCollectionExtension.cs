@@ -10,6 +10,8 @@ using EPiServer.Cms.TinyMce.Core;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;
 using EPiServer.Shell.Modules;
+using Brariren.Optimizely.Plugin.Core;
+using Brariren.Optimizely.Plugin.Events;
 using Brariren.Optimizely.Plugin.Interfaces;
 using Brariren.Optimizely.Plugin.Services;
 using Brariren.Optimizely.Plugin.Tinymce;
@@ -47,7 +49,8 @@ public static class ServiceCollectionExtension
         services.AddScoped<IBrarirenAssetService, BrarirenAssetService>();
         services.AddSingleton<IBrarirenTinyMceTemplateResolver, BrarirenTinyMceTemplateResolver>();
         services.AddScoped<IFolderResolver, DateTimeFolderResolver>();
-        services.AddSingleton<IBrarirenGraphService, BrarirenGraphService>();
+        services.AddHttpClient<IBrarirenGraphService, BrarirenGraphService>();
+        services.AddSingleton<BrarirenEvents>();
 
         if (addToDefaultTinyMCE)
         {

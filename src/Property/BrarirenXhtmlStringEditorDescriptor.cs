@@ -8,6 +8,7 @@ using EPiServer.Logging;
 using EPiServer.Shell.ObjectEditing.EditorDescriptors;
 using EPiServer.Shell.ObjectEditing;
 using EPiServer.ServiceLocation;
+using Brariren.Optimizely.Plugin.Interfaces;
 
 
 namespace Brariren.Optimizely.Plugin.Property;
