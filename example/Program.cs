@@ -36,7 +36,11 @@ app.Services.GetRequiredService<IContentRepository>().Save(
 
 app.MapPost("/jobs", (string name) =>
 {
-    var jobType = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+    var jobType = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a =>
+        {
+            try { return a.GetTypes(); }
+            catch (ReflectionTypeLoadException) { return Array.Empty<Type>(); }
+        })
         .FirstOrDefault(t => t.GetCustomAttribute<ScheduledJobAttribute>()?.DisplayName == name);
     return jobType == null ? Results.NotFound() : Results.Text(((ScheduledJobBase)Activator.CreateInstance(jobType)).Execute());
 }).RequireAuthorization();

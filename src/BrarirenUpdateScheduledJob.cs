@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using EPiServer;
 using EPiServer.Core;
@@ -382,10 +383,14 @@ namespace Brariren.Optimizely.Plugin
                 throw new ArgumentException($"ApiToken is not set. Please give it a value in AppSettings.");
 
             var contentType = typeof(IBrarirenMedia);           
-            // Scans the types of all loaded assemblies; interfaces and types whose names end in
-            // Proxy do not satisfy the check.
+            // Scans the types of all loaded assemblies, an assembly whose types fail to load counting
+            // as having none; interfaces and types whose names end in Proxy do not satisfy the check.
             var implementingType = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(s => s.GetTypes())
+                .SelectMany(s =>
+                {
+                    try { return s.GetTypes(); }
+                    catch (ReflectionTypeLoadException) { return Array.Empty<Type>(); }
+                })
                 .FirstOrDefault(x => contentType.IsAssignableFrom(x) & !x.IsInterface & !x.Name.EndsWith("Proxy"));
 
             if (implementingType == null)

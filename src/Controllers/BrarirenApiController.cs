@@ -230,9 +230,13 @@ public class BrarirenApiController(
     {
         returnMessage = null;
         if (asset.extension is null)
+        {
+            Response.StatusCode = StatusCodes.Status415UnsupportedMediaType;
+            returnMessage = Content("File extension is missing");
             return false;
+        }
 
-        if (asset.extension == "ico")
+        if (asset.extension is "ico" or "svg")
         {
             var message = "File extension .ico and .svg are currently not supported";
             _logger.LogInformation($"{message} file:{asset.title}.{asset.extension}");
@@ -241,7 +245,8 @@ public class BrarirenApiController(
             return false;
         }
 
-        if (_brarirenSettings.AllowedTypes.Contains(asset.extension, StringComparison.OrdinalIgnoreCase) is false)
+        if (_brarirenSettings.AllowedTypes.Split(',', StringSplitOptions.TrimEntries)
+                .Any(type => type.TrimStart('.').Equals(asset.extension, StringComparison.OrdinalIgnoreCase)) is false)
         {
             var message =
                 $"File extension not valid '{asset.extension}', valid types are {_brarirenSettings.AllowedTypes}";

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 
@@ -95,8 +96,8 @@ namespace Brariren.Optimizely.Plugin.Controllers
             if (int.TryParse(value, out var intVal))
                 return intVal;
 
-            // Try to parse as decimal/double
-            if (decimal.TryParse(value, out var decVal))
+            // Try to parse as decimal/double, written with a dot whatever the server's culture
+            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var decVal))
                 return decVal;
 
             return value;

@@ -242,7 +242,8 @@ public class BrarirenAssetService : IBrarirenAssetService
         // use the original download URL, falling back to the preview URL.
         var downloadUrl = mediaData is ImageData ? GetDownloadUrl(asset) : asset.downloadUrl ?? asset.previewUrl;
         
-        var fileStream = await GetMediaDataStreamAsync(downloadUrl);
+        using var fileStream = await GetMediaDataStreamAsync(downloadUrl)
+            ?? throw new HttpRequestException($"Could not download {downloadUrl}");
         blob.Write(fileStream);
         mediaData.BinaryData = blob;
 
@@ -252,8 +253,9 @@ public class BrarirenAssetService : IBrarirenAssetService
     private string GetDownloadUrl(BrarirenAsset asset)
     {
         var url = asset.previewUrl;
-        // A PreferredDownloadWidth of 0 means no resizing, so the original download URL is used.
-        if (_brarirenSettings.PreferredDownloadWidth == 0)
+        // A PreferredDownloadWidth of 0 means no resizing, and an asset without a preview URL has
+        // nothing to resize, so the original download URL is used.
+        if (_brarirenSettings.PreferredDownloadWidth == 0 || url is null)
         {
             return asset.downloadUrl ?? asset.previewUrl;
         }
@@ -278,7 +280,7 @@ public class BrarirenAssetService : IBrarirenAssetService
     /// Gets the content stream found at the given url
     /// </summary>
     /// <param name="url">The url to download the file content from</param>
-    /// <returns>A stream if any exists, or else <c>null</c></returns>
+    /// <returns>A stream if any exists, or else <c>null</c>, with the failure logged</returns>
     private async Task<Stream> GetMediaDataStreamAsync(string url)
     {
         try
@@ -286,12 +288,13 @@ public class BrarirenAssetService : IBrarirenAssetService
             var httpClient = _httpClientFactory.CreateClient();
             // Any failure, including a non-success status raised by EnsureSuccessStatusCode, ends
             // in the catch, so the caller gets null instead of an exception.
-            var response = await httpClient.GetAsync(url);
+            using var response = await httpClient.GetAsync(url);
             response.EnsureSuccessStatusCode();
-            return await response.Content.ReadAsStreamAsync();
+            return new MemoryStream(await response.Content.ReadAsByteArrayAsync());
         }
-        catch
+        catch (Exception e)
         {
+            _logger.LogWarning(e, $"GetMediaDataStreamAsync: {url} {e.Message}");
             return null;
         }
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using Brariren.Optimizely.Plugin.Interfaces;
@@ -17,14 +18,17 @@ public class EditorTests
     {
         using var hosts = new Hosts(new()
         {
-            ["Brariren:options:language"] = "en", ["Brariren:options:multiple"] = "false", ["Brariren:options:types:0"] = "image"
+            ["Brariren:options:language"] = "en", ["Brariren:options:multiple"] = "false", ["Brariren:options:types:0"] = "image",
+            ["Brariren:options:ratio"] = "0.5"
         });
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
 
         var page = await hosts.Editor.GetStringAsync("/plugin/brariren/index");
+        CultureInfo.DefaultThreadCurrentCulture = null;
         var anonymous = await hosts.Example.CreateClient().GetAsync("/plugin/brariren/index");
 
         Assert.Contains("src=\"https://unpkg.com/@brariren/brariren-finder@2.2.0/dist/index.js\"", page);
-        Assert.Contains("data-options=\"{options: {&quot;language&quot;:&quot;en&quot;,&quot;multiple&quot;:false,&quot;types&quot;:[&quot;image&quot;]}}\"", page);
+        Assert.Contains("data-options=\"{options: {&quot;language&quot;:&quot;en&quot;,&quot;multiple&quot;:false,&quot;ratio&quot;:0.5,&quot;types&quot;:[&quot;image&quot;]}}\"", page);
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }
 

@@ -94,9 +94,12 @@ public class ImportTests
 
         var resized = hosts.Content<ImageFile>(await (await hosts.PostAsync("api/brariren/fetchcf", placeholder)).Content.ReadAsStringAsync());
         var full = original.Content<ImageFile>(await (await original.PostAsync("api/brariren/fetchcf", await original.PickAsync("101"))).Content.ReadAsStringAsync());
+        var noPreview = (await hosts.PickAsync("102")).Replace("\"previewUrl\"", "\"noPreviewUrl\"");
+        var unresized = hosts.Content<ImageFile>(await (await hosts.PostAsync("api/brariren/fetchcf", noPreview)).Content.ReadAsStringAsync());
 
         Assert.Equal(1200, Hosts.PngWidth(resized));
         Assert.Equal(1600, Hosts.PngWidth(full));
+        Assert.Equal(512, Hosts.PngWidth(unresized));
     }
 
     [Fact]
@@ -123,9 +126,11 @@ public class ImportTests
     }
 
     [Fact]
-    public async Task A_downloading_handler_that_cancels_stops_the_import_before_anything_is_mapped()
+    public async Task A_downloading_handler_that_cancels_or_a_failed_download_stops_the_import_before_anything_is_mapped()
     {
         using var hosts = new Hosts();
+        var missingFile = (await hosts.PickAsync("102")).Replace("/files/102/", "/files/999/");
+        var failed = await hosts.PostAsync($"api/brariren/fetchcf?parent={Page}", missingFile);
         hosts.Get<BrarirenEvents>().ImageDownloading += (_, e) => { e.CancelAction = true; e.CancelReason = "Not licensed for web"; };
 
         var response = await hosts.PostAsync($"api/brariren/fetchcf?parent={Page}", await hosts.PickAsync("101"));
@@ -133,5 +138,8 @@ public class ImportTests
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.StartsWith("Not licensed for web", await response.Content.ReadAsStringAsync());
         Assert.Null(hosts.Get<IdentityMappingService>().Get(MappedIdentity.ConstructExternalIdentifier("Brariren", "101")));
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.StartsWith("Could not download http://127.0.0.1:5071/files/999/", await failed.Content.ReadAsStringAsync());
+        Assert.Null(hosts.Get<IdentityMappingService>().Get(MappedIdentity.ConstructExternalIdentifier("Brariren", "102")));
     }
 }
