@@ -103,10 +103,10 @@ public static class ServiceCollectionExtension
             // and domain written here take the place of the configuration values added below.
             settings["propertyname"] = propertyName;
             settings["cf"] = content?.ContentLink?.ToString() ?? "";
-            var frotifyInstance = ServiceLocator.Current.GetInstance<IBrarirenSettingsManager>().GetConfigBySite();
+            var siteSettings = ServiceLocator.Current.GetInstance<IBrarirenSettingsManager>().GetConfigBySite();
             // needed to support child Site (in case of multi-site setup that are not using the same settings as Parent site)
-            settings["pluginclientid"] = frotifyInstance.ClientId;
-            settings["plugindomain"] = frotifyInstance.Domain;
+            settings["pluginclientid"] = siteSettings.ClientId;
+            settings["plugindomain"] = siteSettings.Domain;
         })
         .AddSetting("pluginclientid", configuration["Brariren:ClientId"] ?? "")
         .AddSetting("plugindomain", configuration["Brariren:Domain"] ?? "")

@@ -39,7 +39,7 @@ namespace Brariren.Optimizely.Plugin.Interfaces
         public bool DisableOptimizelyDefaultMediaSelector { get; }
         
         /// <summary>
-        /// Gets a value indicating whether Optimizely TinyMce should only display images from Forntify 
+        /// Gets a value indicating whether Optimizely TinyMce should only display images from Brariren 
         /// </summary>
         public bool EnableOnAllImages { get; }
 
