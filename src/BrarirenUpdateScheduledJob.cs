@@ -160,7 +160,7 @@ namespace Brariren.Optimizely.Plugin
                 return "No files from brariren found";
             }
 
-            string id = null;
+            string mediaName = null;
             assetCount = combinedMedia.Count();
             
             foreach (var content in combinedMedia)
@@ -177,7 +177,7 @@ namespace Brariren.Optimizely.Plugin
                 }
 
                 // Reset per item so an error message never carries the previous item's name.
-                id = "";
+                mediaName = "";
                 if (_stopSignaled)
                 {
                     return "Stop of job was called";
@@ -190,7 +190,7 @@ namespace Brariren.Optimizely.Plugin
                     if (content is MediaData image)
                     {
                         // Use GraphQL to fetch asset information and do update
-                        id = image.Name;
+                        mediaName = image.Name;
 
                         
                         System.Text.Json.JsonDocument response = null;
@@ -236,11 +236,11 @@ namespace Brariren.Optimizely.Plugin
                         // index throws otherwise, and the outer catch then counts the item as
                         // failed.
                         var assetProperty = response.RootElement.GetProperty("data").GetProperty("assets");
-                        JsonElement filterTasks = assetProperty[0];
+                        JsonElement firstAsset = assetProperty[0];
                         
                         // The first element's raw JSON is passed to the asset service together
                         // with the deserialized asset.
-                        string rawAsset = filterTasks.GetRawText();
+                        string rawAsset = firstAsset.GetRawText();
                         BrarirenAsset[] assetData =
                             System.Text.Json.JsonSerializer.Deserialize<BrarirenAsset[]>(assetProperty.GetRawText());
                         if (assetData == null || assetData.Length == 0)
@@ -258,7 +258,7 @@ namespace Brariren.Optimizely.Plugin
                             // Asset not found anymore in Brariren
                             failedCount++;
                             updated +=
-                                $" - {id} {((MediaData) image).ContentLink.ID}, graphql returned null - ";
+                                $" - {mediaName} {image.ContentLink.ID}, graphql returned null - ";
                             continue;
                         }
 
@@ -285,7 +285,7 @@ namespace Brariren.Optimizely.Plugin
                     // exception message; the full exception is logged together with the item's
                     // library URL.
                     failedCount++;
-                    updated += " Error 1 - " + id + " " + e.Message;
+                    updated += " Error 1 - " + mediaName + " " + e.Message;
                     Logger.Error("Error during Brariren asset synchronization " + content.BrarirenUrl, e);
                 }
                 
