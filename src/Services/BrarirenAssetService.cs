@@ -186,7 +186,7 @@ public class BrarirenAssetService : IBrarirenAssetService
         mediaData.RouteSegment = _urlSegmentCreator.Create(mediaData);
 
         // add brariren asset
-        if (mediaData is not IBrarirenMedia fmediaData)
+        if (mediaData is not IBrarirenMedia brarirenMedia)
         {
             var message = $"Brariren configuration error: Asset of file type '{fileInfo.Extension}' is mapped to {contentType.ModelType.FullName} " +
                           $"which do not implement interface {typeof(IBrarirenMedia).FullName}";
@@ -196,15 +196,15 @@ public class BrarirenAssetService : IBrarirenAssetService
             throw new MissingConfigurationException(message);
         }
 
-        fmediaData.BrarirenAltText = asset.AltText();
-        fmediaData.BrarirenUrl = asset.downloadUrl ?? asset.previewUrl;
+        brarirenMedia.BrarirenAltText = asset.AltText();
+        brarirenMedia.BrarirenUrl = asset.downloadUrl ?? asset.previewUrl;
         // UseDynamicUrl prefers dynamicPreviewUrl and falls back to previewUrl; otherwise the
         // order is reversed.
-        fmediaData.BrarirenPreviewUrl = _brarirenSettings.UseDynamicUrl ? asset.dynamicPreviewUrl ?? asset.previewUrl : asset.previewUrl ?? asset.dynamicPreviewUrl;
-        fmediaData.BrarirenDescription = asset.description ?? "";
-        fmediaData.BrarirenJson = jsonAsset;
+        brarirenMedia.BrarirenPreviewUrl = _brarirenSettings.UseDynamicUrl ? asset.dynamicPreviewUrl ?? asset.previewUrl : asset.previewUrl ?? asset.dynamicPreviewUrl;
+        brarirenMedia.BrarirenDescription = asset.description ?? "";
+        brarirenMedia.BrarirenJson = jsonAsset;
         // A missing modification date is replaced by the local server time.
-        fmediaData.BrarirenModifiedDate = asset.modifiedAt ?? DateTime.Now;
+        brarirenMedia.BrarirenModifiedDate = asset.modifiedAt ?? DateTime.Now;
 
         // SaveFileAsync stores the blob and saves the item once; the save below stores it again
         // with the same action and access level.
@@ -247,7 +247,7 @@ public class BrarirenAssetService : IBrarirenAssetService
         blob.Write(fileStream);
         mediaData.BinaryData = blob;
 
-        _contentRepository.Save((IContent)mediaData, GetSaveAction(), EPiServer.Security.AccessLevel.NoAccess);
+        _contentRepository.Save(mediaData, GetSaveAction(), EPiServer.Security.AccessLevel.NoAccess);
     }
 
     private string GetDownloadUrl(BrarirenAsset asset)
@@ -355,7 +355,7 @@ public class BrarirenAssetService : IBrarirenAssetService
         brarirenMedia.BrarirenPreviewUrl = _brarirenSettings.UseDynamicUrl ? asset.dynamicPreviewUrl ?? asset.previewUrl : asset.previewUrl ?? asset.dynamicPreviewUrl;
         brarirenMedia.BrarirenDescription = asset.description ?? "";
         brarirenMedia.BrarirenJson = jsonAsset;
-        brarirenMedia.BrarirenModifiedDate = (DateTime)(asset.modifiedAt ?? DateTime.Now);
+        brarirenMedia.BrarirenModifiedDate = asset.modifiedAt ?? DateTime.Now;
 
         _contentRepository.Save(mediaDataClone, GetSaveAction(), EPiServer.Security.AccessLevel.NoAccess);
     }
