@@ -96,14 +96,14 @@ namespace Brariren.Optimizely.Plugin
         {
             get
             {
-                if (!bool.TryParse(_configuration["Brariren:EnableOnAllImages"], out var enableOnAllimages))
+                if (!bool.TryParse(_configuration["Brariren:EnableOnAllImages"], out var enableOnAllImages))
                 {
                     // This defaults to true, unlike the other switches, so it stays on unless
                     // configured as "false".
-                    enableOnAllimages = true;
+                    enableOnAllImages = true;
                 }
 
-                return enableOnAllimages;
+                return enableOnAllImages;
             }
         }
 
@@ -125,12 +125,12 @@ namespace Brariren.Optimizely.Plugin
         {
             get
             {
-                if (!bool.TryParse(_configuration["Brariren:DisableAssetPane"], out var disableToolbar))
+                if (!bool.TryParse(_configuration["Brariren:DisableAssetPane"], out var disableAssetPane))
                 {
-                    disableToolbar = false;
+                    disableAssetPane = false;
                 }
 
-                return disableToolbar;
+                return disableAssetPane;
             }
         }
 
