@@ -36,7 +36,6 @@ namespace Brariren.Optimizely.Plugin
         public ImageDownloadModuleViewModel(ShellModule shellModule, IClientResourceService clientResourceService)
             : base(shellModule, clientResourceService)
         {
-            var config = ServiceLocator.Current.GetInstance<IConfiguration>();
             var settings = IBrarirenSettingsExtension.GetCurrentInstance(ServiceLocator.Current.GetInstance<IBrarirenSettings>());
             this.pluginversion = VersionResolver.Resolve(true);
             this.plugindisableassetpane = settings.DisableAssetPane;

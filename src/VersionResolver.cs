@@ -7,7 +7,6 @@ public static class VersionResolver
 {
     public static string Resolve(bool realversion = true)
     {
-        var version = typeof(AppsettingsBrarirenSettings).Assembly.GetName().Version.ToString(4);
-        return version;
+        return typeof(AppsettingsBrarirenSettings).Assembly.GetName().Version.ToString(4);
     }
 }

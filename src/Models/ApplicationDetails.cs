@@ -37,7 +37,7 @@ public class ApplicationDetails
             typeof(IBrarirenMedia);
 
         // Scan all loaded assemblies (works for both plugin and host types)
-        var type1 = AppDomain.CurrentDomain.GetAssemblies()
+        var implementingType = AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(s =>
             {
                 // An assembly whose types fail to load counts as having none, so the scan
@@ -51,9 +51,9 @@ public class ApplicationDetails
                 !x.Name.EndsWith("Proxy"));
 
 
-        // type1 is the first concrete IBrarirenMedia type whose name doesn't end in Proxy; null
-        // means no assembly has one.
-        if (type1 == null)
+        // implementingType is the first concrete IBrarirenMedia type whose name doesn't end in
+        // Proxy; null means no assembly has one.
+        if (implementingType == null)
         {
             throw new MissingConfigurationException("Brariren config: A content media type which implements the interface " + typeof(IBrarirenMedia).FullName + " could not be found.");
         }
