@@ -10,9 +10,9 @@ namespace Brariren.Optimizely.Plugin.Property;
  
 public class BrarirenAttributeHelper
 {
-    public static BrarirenConfigurationAttribute? GetPropertyAttributes(IContent media, string propName)
+    public static BrarirenConfigurationAttribute? GetPropertyAttributes(IContent content, string propName)
     {
-        foreach (var info in media!.GetType().GetMembers(BindingFlags.Public | BindingFlags.Instance))
+        foreach (var info in content!.GetType().GetMembers(BindingFlags.Public | BindingFlags.Instance))
         {
             if (info.Name != propName)
             {

@@ -41,7 +41,7 @@ namespace Brariren.Optimizely.Plugin.Tinymce
                 return "Content type not valid";
             }
 
-            // parameteters
+            // parameters
             var useparameterimages = false;
             string parameters = null;
             if (!string.IsNullOrEmpty(insertingToContentReference))
@@ -80,30 +80,30 @@ namespace Brariren.Optimizely.Plugin.Tinymce
                 // gives 1000. A null width fails the > 0 test and falls back the same way.
                 width = (width > 0) ? width : (_brarirenSettings.GetCurrentInstance().DefaultTinyMceImageWidth > 0) ? _brarirenSettings.GetCurrentInstance().DefaultTinyMceImageWidth : 1000;
             }
-            if (media is IBrarirenMedia f)
+            if (media is IBrarirenMedia brarirenMedia)
             {
                 // Alt text falls back to the media name and is HTML-encoded, as are the URLs,
                 // because they are placed inside single-quoted attributes.
-                var alttext = WebUtility.HtmlEncode(String.IsNullOrEmpty(f.BrarirenAltText) ? media.Name : f.BrarirenAltText);
+                var alttext = WebUtility.HtmlEncode(String.IsNullOrEmpty(brarirenMedia.BrarirenAltText) ? media.Name : brarirenMedia.BrarirenAltText);
                 // no size parameters needed for Svg        
                 if (media.Name.ToLower().EndsWith("svg"))
                 {
-                    return $"<img src='{WebUtility.HtmlEncode(f.BrarirenPreviewUrl)}' class='brariren-img' alt='{alttext}'/>";
+                    return $"<img src='{WebUtility.HtmlEncode(brarirenMedia.BrarirenPreviewUrl)}' class='brariren-img' alt='{alttext}'/>";
                 }
 
                 if (media is ImageData)
                 {
-                    var previewIMage = f.BrarirenPreviewUrl.BrarirenImage(new { width, QueryParameters = parameters });
-                    return $"<img src='{WebUtility.HtmlEncode(previewIMage)}' class='brariren-img' alt='{alttext}'/>";
+                    var previewImage = brarirenMedia.BrarirenPreviewUrl.BrarirenImage(new { width, QueryParameters = parameters });
+                    return $"<img src='{WebUtility.HtmlEncode(previewImage)}' class='brariren-img' alt='{alttext}'/>";
 
                 }
                 // Non-image Brariren media get a preview image linked to the CMS URL of the media
                 // item.
                 var url = _urlResolver.GetUrl(contentReference);
 
-                var previewIMageFilelink = f.BrarirenPreviewUrl.BrarirenImage(new { width, QueryParameters = parameters });
+                var previewImageFileLink = brarirenMedia.BrarirenPreviewUrl.BrarirenImage(new { width, QueryParameters = parameters });
 
-                return $"<a href='{WebUtility.HtmlEncode(url)}'><img src='{WebUtility.HtmlEncode(previewIMageFilelink)}' class='brariren-img' alt='{alttext}'/></a>";
+                return $"<a href='{WebUtility.HtmlEncode(url)}'><img src='{WebUtility.HtmlEncode(previewImageFileLink)}' class='brariren-img' alt='{alttext}'/></a>";
             }
             return "Content type not valid";
         }
